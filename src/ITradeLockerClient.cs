@@ -52,14 +52,36 @@ namespace DralaNia.Copier.Core
             CancellationToken cancellationToken = default);
 
         /// <summary>
-        /// A null stop loss or take profit is passed through as null.
+        /// Each flag decides whether its level is sent; a null value with the flag set clears it.
         /// </summary>
         Task ModifyPositionAsync(
             TradeLockerAccount account,
             string positionId,
             decimal? stopLoss,
+            bool modifyStopLoss,
             decimal? takeProfit,
+            bool modifyTakeProfit,
             string strategyId,
+            CancellationToken cancellationToken = default);
+
+        Task<TradeLockerAccountState> GetAccountStateAsync(TradeLockerAccount account, CancellationToken cancellationToken = default);
+
+        Task<TradeLockerQuote> GetQuoteAsync(
+            TradeLockerAccount account,
+            TradeLockerInstrument instrument,
+            CancellationToken cancellationToken = default);
+
+        Task<decimal> GetCurrencyConversionRateAsync(
+            TradeLockerAccount account,
+            string fromCurrency,
+            string toCurrency,
+            IReadOnlyList<TradeLockerInstrument> instruments,
+            CancellationToken cancellationToken = default);
+
+        Task<IReadOnlyList<TradeLockerOrder>> GetOrdersAsync(
+            TradeLockerAccount account,
+            bool history,
+            DateTimeOffset? from = null,
             CancellationToken cancellationToken = default);
     }
 }
