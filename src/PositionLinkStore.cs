@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json;
 
 namespace DralaNia.Copier.Core;
@@ -5,7 +6,7 @@ namespace DralaNia.Copier.Core;
 public sealed class PositionLinkStore
 {
     private readonly string _path;
-    private readonly Dictionary<long, PositionLink> _links = new();
+    private readonly ConcurrentDictionary<long, PositionLink> _links = new();
     private readonly SemaphoreSlim _gate = new(1, 1);
 
     public PositionLinkStore(string path)

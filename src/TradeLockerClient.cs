@@ -1,5 +1,6 @@
 namespace DralaNia.Copier.Core;
 
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -11,10 +12,10 @@ public sealed class TradeLockerClient : ITradeLockerClient, IAsyncDisposable
     private readonly HttpClient _http;
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly AuditLogger _audit;
-    private readonly Dictionary<long, string> _instrumentNames = [];
-    private readonly Dictionary<int, string[]> _positionColumns = [];
-    private readonly Dictionary<int, string[]> _accountColumns = [];
-    private readonly Dictionary<string, string[]> _orderColumns = [];
+    private readonly ConcurrentDictionary<long, string> _instrumentNames = new();
+    private readonly ConcurrentDictionary<int, string[]> _positionColumns = new();
+    private readonly ConcurrentDictionary<int, string[]> _accountColumns = new();
+    private readonly ConcurrentDictionary<string, string[]> _orderColumns = new();
     private readonly SemaphoreSlim _requests = new(1, 1);
     private DateTimeOffset _nextRequest;
     private string? _accessToken;
