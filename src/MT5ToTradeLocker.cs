@@ -56,8 +56,8 @@ public static class StopLossRiskSizer
         if (entryPrice <= 0 || stopLoss <= 0 || quantity <= 0 || currencyConversionRate <= 0)
             throw new InvalidOperationException("Risk calculation inputs must be positive.");
         // TradeLocker big-numbers may arrive deserialized in either order.
-        var tickSizes = (instrument.TickSizes ?? []).Where(x => x.TickSize > 0).OrderBy(x => x.LeftRangeLimit).ToArray() ?? [];
-        var tickCosts = (instrument.TickCosts ?? []).Where(x => x.TickCost > 0).OrderBy(x => x.LeftRangeLimit).ToArray() ?? [];
+        var tickSizes = (instrument.TickSizes ?? []).Where(x => x.TickSize > 0).OrderBy(x => x.LeftRangeLimit).ToArray();
+        var tickCosts = (instrument.TickCosts ?? []).Where(x => x.TickCost > 0).OrderBy(x => x.LeftRangeLimit).ToArray();
         if (tickSizes.Length == 0 || tickCosts.Length == 0)
             throw new InvalidOperationException(instrument.Name + " does not expose tick size and tick cost data; the order was blocked.");
         if (instrument.Type.Equals("SPREADBET", StringComparison.OrdinalIgnoreCase) ||
@@ -137,7 +137,7 @@ public static class StopLossRiskSizer
 
     public static decimal NormalizeStopAwayFromEntry(decimal price, TradeSide side, TradeLockerInstrument instrument)
     {
-        var bands = (instrument.TickSizes ?? []).Where(x => x.TickSize > 0).OrderBy(x => x.LeftRangeLimit).ToArray() ?? [];
+        var bands = (instrument.TickSizes ?? []).Where(x => x.TickSize > 0).OrderBy(x => x.LeftRangeLimit).ToArray();
         if (bands.Length == 0) throw new InvalidOperationException(instrument.Name + " has no valid tick size.");
         var tick = ValueAt(bands, price, x => x.LeftRangeLimit, x => x.TickSize);
         // Buy stops are floored and sell stops are ceiled onto the tick grid. Rounding therefore

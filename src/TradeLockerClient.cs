@@ -80,7 +80,7 @@ public sealed class TradeLockerClient : ITradeLockerClient, IAsyncDisposable
             var info = routes is { ValueKind: JsonValueKind.Array } ? routes.Value.EnumerateArray().FirstOrDefault(x => String(x, "type").Equals("INFO", StringComparison.OrdinalIgnoreCase)) : default;
             // Lot defaults when the listing omits them: size 1, step 0.01, min 0.01, max 100.
             // GetInstrumentDetailsAsync can replace them.
-            parsed.Add(new TradeLockerInstrument(Long(row, "tradableInstrumentId", Long(row, "id")), String(row, "name", String(row, "symbol")), trade.ValueKind == JsonValueKind.Object ? Long(trade, "id") : Long(row, "routeId"), Decimal(row, "lotSize", 1), Decimal(row, "lotStep", (decimal)0.01), Decimal(row, "minLot", (decimal)0.01), Decimal(row, "maxLot", 100), info.ValueKind == JsonValueKind.Object ? Long(info, "id") : 0, String(row, "type")));
+            parsed.Add(new TradeLockerInstrument(Long(row, "tradableInstrumentId", Long(row, "id")), String(row, "name", String(row, "symbol")), trade.ValueKind == JsonValueKind.Object ? Long(trade, "id") : Long(row, "routeId"), Decimal(row, "lotSize", 1), Decimal(row, "lotStep", 0.01m), Decimal(row, "minLot", 0.01m), Decimal(row, "maxLot", 100), info.ValueKind == JsonValueKind.Object ? Long(info, "id") : 0, String(row, "type")));
         }
         // Later positions are labelled from this cache. A repeated id keeps the name of the last
         // row.
@@ -338,7 +338,7 @@ public sealed class TradeLockerClient : ITradeLockerClient, IAsyncDisposable
                 // On 429 the next send waits for the Retry-After date or delta, or 5 s when the
                 // header is absent. This applies to every queued caller, not only the retrying
                 // one.
-                if (response.StatusCode == (HttpStatusCode)429) _nextRequest = response.Headers.RetryAfter?.Date ?? DateTimeOffset.UtcNow.Add(response.Headers.RetryAfter?.Delta ?? TimeSpan.FromSeconds(5));
+                if (response.StatusCode == HttpStatusCode.TooManyRequests) _nextRequest = response.Headers.RetryAfter?.Date ?? DateTimeOffset.UtcNow.Add(response.Headers.RetryAfter?.Delta ?? TimeSpan.FromSeconds(5));
             }
             finally { _requests.Release(); }
             using (response)
@@ -349,7 +349,7 @@ public sealed class TradeLockerClient : ITradeLockerClient, IAsyncDisposable
                 // A 401 triggers one token refresh, and only on the first attempt. If the refresh
                 // fails, the 401 falls through to EnsureSuccessAsync and is thrown.
                 if (response.StatusCode == HttpStatusCode.Unauthorized && attempt == 0 && method == HttpMethod.Get && await RefreshAsync(cancellationToken)) continue;
-                if ((method == HttpMethod.Get || method == HttpMethod.Head) && (response.StatusCode == (HttpStatusCode)429 || (int)response.StatusCode >= 500) && attempt < 3)
+                if ((method == HttpMethod.Get || method == HttpMethod.Head) && (response.StatusCode == HttpStatusCode.TooManyRequests || (int)response.StatusCode >= 500) && attempt < 3)
                 {
                     // Backoff is 250, 500 and 1000 ms for attempts 0 to 2. It comes on top of the
                     // pacing delay above.
@@ -386,12 +386,10 @@ public sealed class TradeLockerClient : ITradeLockerClient, IAsyncDisposable
     private async Task EnsureSuccessAsync(HttpResponseMessage response, string body, string operation)
     {
         if (response.IsSuccessStatusCode) return;
-#pragma warning disable CA1062
         // The audit copy of the body is capped at 2000 characters, while the exception carries the
         // full body.
         await _audit.WriteAsync("api.error", new { operation, status = (int)response.StatusCode, body = body[..Math.Min(body.Length, 2000)] }, default);
         throw new TradeLockerException($"{operation} に失敗しました (HTTP {(int)response.StatusCode})", (int)response.StatusCode, body);
-#pragma warning restore CA1062
     }
 
     private static JsonElement? TryProperty(JsonElement node, string name) => node.ValueKind == JsonValueKind.Object && node.TryGetProperty(name, out var value) ? value : null;
