@@ -38,28 +38,28 @@ public sealed class CopyEngine : ICopyEngine
 
     public void AcceptSnapshot(Mt5PositionSnapshot snapshot) => _snapshot = snapshot;
 
-    public async Task<CopyResult> HandleAsync(TradeEvent value, CancellationToken cancellationToken = default)
+    public async Task<CopyResult> HandleAsync(TradeEvent tradeEvent, CancellationToken cancellationToken = default)
     {
         CopyResult result;
         try
         {
-            var accepted = value.Type == TradeEventType.Heartbeat;
+            var accepted = tradeEvent.Type == TradeEventType.Heartbeat;
             if (!accepted)
-                _journal.Update(x => accepted = x.Inbox.TryAdd(Key(value.EventId), new AcceptedEvent(_scope, value, _settings, _options, DateTimeOffset.UtcNow)));
-            result = !accepted ? Result(value, true, "", 0, $"Event {value.EventId} is a duplicate; nothing was sent.") : value.Type switch
+                _journal.Update(x => accepted = x.Inbox.TryAdd(Key(tradeEvent.EventId), new AcceptedEvent(_scope, tradeEvent, _settings, _options, DateTimeOffset.UtcNow)));
+            result = !accepted ? Result(tradeEvent, true, "", 0, $"Event {tradeEvent.EventId} is a duplicate; nothing was sent.") : tradeEvent.Type switch
             {
-                TradeEventType.Heartbeat => await HeartbeatAsync(value, cancellationToken),
-                TradeEventType.Open => await OpenAsync(value, cancellationToken),
-                TradeEventType.ModifyStops => await ModifyAsync(value, cancellationToken),
-                _ => await CloseAsync(value, cancellationToken),
+                TradeEventType.Heartbeat => await HeartbeatAsync(tradeEvent, cancellationToken),
+                TradeEventType.Open => await OpenAsync(tradeEvent, cancellationToken),
+                TradeEventType.ModifyStops => await ModifyAsync(tradeEvent, cancellationToken),
+                _ => await CloseAsync(tradeEvent, cancellationToken),
             };
         }
         catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
-            result = Result(value, false, "", 0, ex.Message);
+            result = Result(tradeEvent, false, "", 0, ex.Message);
         }
         // A retryable event leaves the inbox again, so that the sender can send it once more.
-        if (result.Retryable) _journal.Update(x => x.Inbox.Remove(Key(value.EventId)));
+        if (result.Retryable) _journal.Update(x => x.Inbox.Remove(Key(tradeEvent.EventId)));
         await _audit.WriteAsync("copy.result", result, cancellationToken);
         return result;
     }

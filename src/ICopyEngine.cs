@@ -4,7 +4,7 @@ public interface ICopyEngine
 {
     CopierState State { get; }
 
-    Task<CopyResult> HandleAsync(TradeEvent value, CancellationToken cancellationToken = default);
+    Task<CopyResult> HandleAsync(TradeEvent tradeEvent, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Default no-op body, so engines that ignore snapshots need not implement this.

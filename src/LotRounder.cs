@@ -10,9 +10,9 @@ public static class LotRounder
         if (maximum < minimum) maximum = minimum;
         // Clamps to the maximum, then floors to the step: 0.237 with step 0.01 and maximum 100
         // gives 0.23.
-        var v = Math.Floor(Math.Min(requested, maximum) / step) * step;
+        var rounded = Math.Floor(Math.Min(requested, maximum) / step) * step;
         // Results below the minimum are raised to it, so this never returns zero.
-        return v < minimum ? minimum : v;
+        return rounded < minimum ? minimum : rounded;
     }
 
     public static decimal RoundDownAllowZero(decimal requested, decimal step, decimal maximum)

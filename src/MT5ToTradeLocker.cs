@@ -75,7 +75,7 @@ public static class StopLossRiskSizer
             if (band.LeftRangeLimit > low && band.LeftRangeLimit < high)
                 points.Add(band.LeftRangeLimit);
         var orderedPoints = points.ToArray();
-        decimal totalTicks = 0;
+        decimal tickCostPerUnit = 0;
         for (var i = 0; i < orderedPoints.Length - 1; i++)
         {
             // Segments end at every band boundary inside the range, so the midpoint falls in
@@ -85,9 +85,9 @@ public static class StopLossRiskSizer
             var tickCost = ValueAt(tickCosts, mid, x => x.LeftRangeLimit, x => x.TickCost);
             // Each segment adds its price span in ticks times that band's tick cost. For example,
             // 0.0050 / 0.00001 = 500 ticks at 1.00 each gives 500 per lot.
-            totalTicks += (to - from) / tickSize * tickCost;
+            tickCostPerUnit += (to - from) / tickSize * tickCost;
         }
-        var currencyPerUnit = totalTicks * currencyConversionRate;
+        var currencyPerUnit = tickCostPerUnit * currencyConversionRate;
         if (instrument.LotSize <= 0) throw new InvalidOperationException(instrument.Name + " has no valid lot size.");
         var contractPerUnit = (high - low) * instrument.LotSize * currencyConversionRate;
         // The larger of the tick-cost and contract-size figures is used so that risk is never

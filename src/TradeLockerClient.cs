@@ -256,11 +256,10 @@ public sealed class TradeLockerClient : ITradeLockerClient, IAsyncDisposable
         {
             using var config = await SendJsonAsync(HttpMethod.Get, "trade/config", null, account.AccountNumber, cancellationToken);
             var root = TryProperty(config.RootElement, "d") ?? config.RootElement;
-            var sectionName = endpoint + "Config";
-            var names = TryProperty(root, sectionName);
+            var section = TryProperty(root, endpoint + "Config");
             // Unlike positions, a missing column configuration is an error here.
-            if (names is null) throw new TradeLockerException("Order column configuration is missing.");
-            var list = TryProperty(names.Value, "columns");
+            if (section is null) throw new TradeLockerException("Order column configuration is missing.");
+            var list = TryProperty(section.Value, "columns");
             if (list is null) throw new TradeLockerException("Order columns are missing.");
             columns = list.Value.EnumerateArray().Select(x => String(x, "id")).ToArray();
             _orderColumns[columnKey] = columns;
@@ -276,12 +275,12 @@ public sealed class TradeLockerClient : ITradeLockerClient, IAsyncDisposable
         {
             var id = CellValue(row, columns, "id");
             if (string.IsNullOrWhiteSpace(id)) throw new TradeLockerException("Order ID is missing.");
-            var side = CellValue(row, columns, "isOpen");
+            var isOpen = CellValue(row, columns, "isOpen");
             // isOpen must be present in a boolean or 0/1 form. Anything else rejects the list.
-            if (side is not ("true" or "false" or "1" or "0")) throw new TradeLockerException("Order direction marker is missing.");
+            if (isOpen is not ("true" or "false" or "1" or "0")) throw new TradeLockerException("Order direction marker is missing.");
             var position = CellValue(row, columns, "positionId");
             // A positionId of "0" means no position, as with protection ids.
-            orders.Add(new TradeLockerOrder(id, position is null or "" or "0" ? null : position, NullIfWhiteSpace(CellValue(row, columns, "strategyId")), CellValue(row, columns, "status") ?? "", RequiredDecimal(CellValue(row, columns, "qty")), RequiredDecimal(CellValue(row, columns, "filledQty")), history, side is "true" or "1", CellValue(row, columns, "type") ?? "", NullableDecimal(CellValue(row, columns, "stopPrice")), NullableDecimal(CellValue(row, columns, "price"))));
+            orders.Add(new TradeLockerOrder(id, position is null or "" or "0" ? null : position, NullIfWhiteSpace(CellValue(row, columns, "strategyId")), CellValue(row, columns, "status") ?? "", RequiredDecimal(CellValue(row, columns, "qty")), RequiredDecimal(CellValue(row, columns, "filledQty")), history, isOpen is "true" or "1", CellValue(row, columns, "type") ?? "", NullableDecimal(CellValue(row, columns, "stopPrice")), NullableDecimal(CellValue(row, columns, "price"))));
         }
         return orders;
     }
