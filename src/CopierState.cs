@@ -1,6 +1,6 @@
 namespace DralaNia.Copier.Core;
 
 /// <summary>
-/// Models.cs: lifecycle states of the copier, from stopped to active, paused or error.
+/// Lifecycle states of the copier, from stopped to active, paused or error.
 /// </summary>
 public enum CopierState { Stopped, Active, Paused, Error }
